@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using System.Runtime.CompilerServices;
 using FistVR;
 using UnityEngine;
 
