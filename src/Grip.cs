@@ -108,9 +108,9 @@ namespace SeamlessGrip
         private static IEnumerable<CodeInstruction> FinalTargets(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
-            int supplyLocal = -1;
+            int positionLocal = -1;
             int rotationLocal = -1;
-            int supplyCount = 0;
+            int positionCount = 0;
             int rotationCount = 0;
 
             // Only the final handling target is rewritten.
@@ -120,8 +120,8 @@ namespace SeamlessGrip
                 if (code[i].opcode == OpCodes.Ldfld && field != null && field.Name == "AttachedPositionMultiplier" &&
                     code[i - 1].opcode == OpCodes.Ldarg_0 && code[i - 2].IsLdloc())
                 {
-                    supplyLocal = i - 2;
-                    supplyCount++;
+                    positionLocal = i - 2;
+                    positionCount++;
                 }
                 System.Reflection.MethodInfo method = code[i].operand as System.Reflection.MethodInfo;
                 if ((code[i].opcode == OpCodes.Call || code[i].opcode == OpCodes.Callvirt) && method != null &&
@@ -135,10 +135,10 @@ namespace SeamlessGrip
             }
 
             // Each pattern must match exactly once; otherwise the hooks stay off.
-            s_targetHookReady = supplyCount == 1 && rotationCount == 1;
+            s_targetHookReady = positionCount == 1 && rotationCount == 1;
             if (!s_targetHookReady)
             {
-                Plugin.Log.LogError("Seamless capture disabled: unexpected final motion targets " + supplyCount + "/" + rotationCount);
+                Plugin.Log.LogError("Seamless capture disabled: unexpected final motion targets " + positionCount + "/" + rotationCount);
                 return code;
             }
 
@@ -165,7 +165,7 @@ namespace SeamlessGrip
                 // The loaded local stays on the stack, so AdjustPosition receives it as its
                 // Vector3 argument and the object as its second argument. The returned value
                 // replaces it before the original ldarg.0 and multiplier field read.
-                if (i == supplyLocal)
+                if (i == positionLocal)
                 {
                     patched.Add(new CodeInstruction(OpCodes.Ldarg_0));
                     patched.Add(new CodeInstruction(OpCodes.Call, adjustPosition));
