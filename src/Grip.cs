@@ -403,20 +403,20 @@ namespace SeamlessGrip
             // turning it implies.
             if (arm.sqrMagnitude > .0225f) turn += Vector3.Cross(arm, other.Input.VelLinearWorld - velocity) / arm.sqrMagnitude;
             float turnSpeed = turn.magnitude;
-            Quaternion legacyTurn = r * data.Turn * Quaternion.Inverse(r);
-            Vector3 legacyVector = RotationVector(legacyTurn);
-            if (turnSpeed > Plugin.MinSpeed.Value * 10 && legacyVector.sqrMagnitude > .0001f)
+            Quaternion keptTurn = r * data.Turn * Quaternion.Inverse(r);
+            Vector3 keptVector = RotationVector(keptTurn);
+            if (turnSpeed > Plugin.MinSpeed.Value * 10 && keptVector.sqrMagnitude > .0001f)
             {
                 Vector3 unit = turn / turnSpeed;
-                float towards = Vector3.Dot(-legacyVector, unit);
+                float towards = Vector3.Dot(-keptVector, unit);
                 if (towards > 0)
                 {
                     // Angular velocity is in radians per second, while the stored angles are in
                     // degrees.
                     float step = Mathf.Min(towards, Mathf.Clamp01(Plugin.TurnShare.Value) * turnSpeed * Mathf.Rad2Deg * dt);
-                    Quaternion rawTurned = Quaternion.AngleAxis(step, unit) * legacyTurn;
+                    Quaternion rawTurned = Quaternion.AngleAxis(step, unit) * keptTurn;
                     // A step is accepted only if the leftover turn does not grow.
-                    if (Quaternion.Angle(Quaternion.identity, rawTurned) <= legacyVector.magnitude)
+                    if (Quaternion.Angle(Quaternion.identity, rawTurned) <= keptVector.magnitude)
                     {
                         data.Turn = Quaternion.Inverse(r) * rawTurned * r;
                         data.CorrectionTurn = -unit * step;
