@@ -127,7 +127,7 @@ namespace SeamlessGrip
                 if ((code[i].opcode == OpCodes.Call || code[i].opcode == OpCodes.Callvirt) && method != null &&
                     method.Name == "ToAngleAxis" && method.DeclaringType == typeof(Quaternion) &&
                     (code[i - 3].opcode == OpCodes.Ldloca || code[i - 3].opcode == OpCodes.Ldloca_S) &&
-                    code[i - 3].operand is System.Reflection.Emit.LocalBuilder)
+                    code[i - 3].operand is LocalBuilder)
                 {
                     rotationLocal = i - 3;
                     rotationCount++;
@@ -363,7 +363,7 @@ namespace SeamlessGrip
             if (hold != data.Holding)
             {
                 data.Holding = hold;
-                if (Plugin.DebugLog.Value) Plugin.Log.LogInfo("Seamless Grip: " + __instance.name + (hold == true
+                if (Plugin.DebugLog.Value) Plugin.Log.LogInfo("Seamless Grip: " + __instance.name + (hold
                     ? " aiming again: kept pose held ("
                     : " stopped aiming: kept pose now eases back as you move (") +
                     (data.Offset.magnitude * 100f).ToString("0.0") + " cm, " + Quaternion.Angle(Quaternion.identity, data.Turn).ToString("0.0") + " deg).");
